@@ -330,7 +330,9 @@ static class Program
     {
         _trayThread = new Thread(() =>
         {
+#if NET
             WinForms.Application.SetHighDpiMode(WinForms.HighDpiMode.PerMonitorV2);
+#endif
             // A hidden control whose handle is forced into existence on the tray thread, so other
             // threads can marshal work there with BeginInvoke.
             _trayDispatcher = new WinForms.Control();
