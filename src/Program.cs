@@ -40,7 +40,7 @@ static class Program
     static RelayConfig? _relayConfig;
     static string _relayStatus = "Internet account not linked";
     static volatile bool _relayPaused;
-    static readonly HttpClient RelayHttp = new() { BaseAddress = new Uri("https://relay.example/"), Timeout = TimeSpan.FromSeconds(10) };
+    static readonly HttpClient RelayHttp = new() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("RELAY_URL") ?? "https://relay.example/"), Timeout = TimeSpan.FromSeconds(10) };
     static readonly SemaphoreSlim RelayPublishLock = new(1, 1);
     static readonly string RelayConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelleNix", "relay.json");
 
@@ -503,7 +503,7 @@ static class Program
         }
         if (_pairDisplayMenuItem is not null) _pairDisplayMenuItem.Enabled = linked;
         if (_authorizedDisplaysMenuItem is not null) _authorizedDisplaysMenuItem.Enabled = linked;
-        if (_pauseRelayMenuItem is not null) _pauseRelayMenuItem.Enabled = linked;
+        if (_pauseRelayMenuItem is not null) { _pauseRelayMenuItem.Enabled = linked; _pauseRelayMenuItem.Checked = _relayPaused; }
         if (_unlinkRelayMenuItem is not null) _unlinkRelayMenuItem.Enabled = linked;
     }
 
@@ -596,7 +596,7 @@ static class Program
             string code = started.RootElement.GetProperty("code").GetString()!;
             string pollToken = started.RootElement.GetProperty("pollToken").GetString()!;
             string url = started.RootElement.GetProperty("linkUrl").GetString()!;
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url) { UseShellExecute = true });
             ShowTrayMessage("Finish linking in your browser", $"Sign in and approve computer code {code}.");
             DateTime deadline = DateTime.UtcNow.AddMinutes(10);
             while (_running && _relayConfig is null && DateTime.UtcNow < deadline)

@@ -10,7 +10,8 @@ using Xunit;
 /// </summary>
 sealed class AppProcess : IDisposable
 {
-    static readonly string ProgramExe = typeof(AppProcess).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ProgramExe").Value!;
+    static readonly string ProgramExe = Built("ProgramExe");
+    static readonly string RelayDll = Built("RelayDll");
 
     readonly Process _process;
     readonly List<string> _lines = new();
@@ -18,17 +19,25 @@ sealed class AppProcess : IDisposable
 
     /// <summary>With <paramref name="terminal"/> the program runs in a terminal (util-linux script) whose keys come from <see cref="Send"/>.</summary>
     public AppProcess(string taskbarFile, bool terminal = false, Dictionary<string, string>? environment = null)
+        : this(terminal ? new ProcessStartInfo("script", $"-qfec 'mono \"{ProgramExe}\" --console' /dev/null") : new ProcessStartInfo("mono", $"\"{ProgramExe}\" --console"),
+            new Dictionary<string, string>(environment ?? new()) { ["TASKBAR_FILE"] = taskbarFile })
     {
-        string command = $"mono \"{ProgramExe}\" --console";
-        ProcessStartInfo start = terminal
-            ? new ProcessStartInfo("script", $"-qfec '{command}' /dev/null")
-            : new ProcessStartInfo("mono", $"\"{ProgramExe}\" --console");
+    }
+
+    /// <summary>The relay stand-in, listening on this machine.</summary>
+    public AppProcess(int relayPort)
+        : this(new ProcessStartInfo("dotnet", $"\"{RelayDll}\" --urls http://127.0.0.1:{relayPort}"), new())
+    {
+        WaitFor("Relay stand-in listening on");
+    }
+
+    AppProcess(ProcessStartInfo start, Dictionary<string, string> environment)
+    {
         start.UseShellExecute = false;
         start.RedirectStandardInput = true;
         start.RedirectStandardOutput = true;
         start.RedirectStandardError = true;
-        start.EnvironmentVariables["TASKBAR_FILE"] = taskbarFile;
-        foreach (KeyValuePair<string, string> variable in environment ?? new()) start.EnvironmentVariables[variable.Key] = variable.Value;
+        foreach (KeyValuePair<string, string> variable in environment) start.EnvironmentVariables[variable.Key] = variable.Value;
         _process = new Process { StartInfo = start };
         _process.OutputDataReceived += (_, e) => Add(e.Data);
         _process.ErrorDataReceived += (_, e) => Add(e.Data);
@@ -36,6 +45,10 @@ sealed class AppProcess : IDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
     }
+
+    static string Built(string key) => typeof(AppProcess).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
+
+    public int Id => _process.Id;
 
     public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
 
@@ -70,11 +83,16 @@ sealed class AppProcess : IDisposable
         }
     }
 
-    /// <summary>The lines that came after the last match, read after a pause.</summary>
+    /// <summary>The lines that came after the last match, read after a pause; later waits start after them.</summary>
     public string[] LinesAfter(int milliseconds)
     {
         Thread.Sleep(milliseconds);
-        lock (_lines) return _lines.Skip(_read).ToArray();
+        lock (_lines)
+        {
+            string[] lines = _lines.Skip(_read).ToArray();
+            _read = _lines.Count;
+            return lines;
+        }
     }
 
     public void Send(string keys)
