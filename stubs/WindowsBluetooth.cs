@@ -25,13 +25,10 @@ namespace Windows.Storage.Streams
     {
     }
 
-    sealed class ByteBuffer : IBuffer
+    /// <summary>The bytes written, shown as the central prints them.</summary>
+    sealed class ByteBuffer(byte[] bytes) : IBuffer
     {
-        internal ByteBuffer(byte[] bytes) => Bytes = bytes;
-
-        internal byte[] Bytes { get; }
-
-        public override string ToString() => BitConverter.ToString(Bytes).Replace('-', ' ');
+        public override string ToString() => BitConverter.ToString(bytes).Replace('-', ' ');
     }
 
     public sealed class DataWriter : IDisposable
@@ -57,8 +54,7 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothError
     {
-        Success,
-        OtherError
+        Success
     }
 
     public sealed class BluetoothAdapter
@@ -79,7 +75,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     [Flags]
     public enum GattCharacteristicProperties : uint
     {
-        None = 0,
         Read = 2,
         Notify = 16
     }
