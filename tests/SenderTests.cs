@@ -30,6 +30,7 @@ public sealed class SenderTests : IDisposable
         using AppProcess app = new(_taskbarFile);
         app.WaitFor("State 1: IN MEETING / Microsoft Teams microphone muted or in use [Microsoft Teams, microphone muted]");
         app.WaitFor("BLE stand-in: central notified 01 ");
+        // "unmuted" holds "muted" but gives 2.
         Taskbar("Shell_TrayWnd: Microsoft Teams, microphone unmuted");
         app.WaitFor("State 2: HOT MIC / Microsoft Teams microphone unmuted [Microsoft Teams, microphone unmuted]");
         app.WaitFor("BLE stand-in: central notified 02 ");
@@ -38,11 +39,8 @@ public sealed class SenderTests : IDisposable
     [Fact]
     public void DetectionRules()
     {
-        // "unmuted" holds "muted" but gives 2.
-        Taskbar("Shell_TrayWnd: Microsoft Teams, microphone unmuted");
-        using AppProcess app = new(_taskbarFile);
-        app.WaitFor("State 2: HOT MIC / Microsoft Teams microphone unmuted [Microsoft Teams, microphone unmuted]");
         Taskbar("Shell_TrayWnd: Zoom, microphone muted", "Shell_TrayWnd: Teams chat muted", "Progman: Microsoft Teams, microphone muted");
+        using AppProcess app = new(_taskbarFile);
         app.WaitFor("State 0: IDLE / no Microsoft Teams microphone indicator [no Teams microphone accessibility element]");
         Taskbar("Shell_SecondaryTrayWnd: Microsoft Teams, microphone in use");
         app.WaitFor("State 1: IN MEETING / Microsoft Teams microphone muted or in use [Microsoft Teams, microphone in use]");
