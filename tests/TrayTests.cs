@@ -32,14 +32,31 @@ public sealed class TrayTests : IDisposable
         _relayPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         _relay = new AppProcess(_relayPort);
-        _trayer = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype request --height 32") { UseShellExecute = false })!;
-        WaitWindow("^panel$");
+        _trayer = StartTrayer();
+    }
+
+    /// <summary>trayer, started once more if its panel does not show within 20 s, as happened once in CI.</summary>
+    static Process StartTrayer(bool again = true)
+    {
+        Process trayer = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype request --height 32") { UseShellExecute = false })!;
+        try
+        {
+            WaitWindow("^panel$", 20);
+            return trayer;
+        }
+        catch (TimeoutException) when (again)
+        {
+            if (!trayer.HasExited) trayer.Kill();
+            trayer.WaitForExit();
+            return StartTrayer(false);
+        }
     }
 
     public void Dispose()
     {
         _relay.Dispose();
         _trayer.Kill();
+        _trayer.WaitForExit();
         _trayer.Dispose();
         Directory.Delete(_data, true);
     }
