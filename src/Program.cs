@@ -833,9 +833,9 @@ static class Program
             IReadOnlyList<GattClientNotificationResult> results = await _stateCharacteristic.NotifyValueAsync(StateBuffer(true));
             if (showResult) Console.WriteLine($"            Notified {results.Count} subscribed client(s).");
         }
-        catch (Exception exception) when (!showResult)
+        catch (Exception exception)
         {
-            Console.WriteLine($"Heartbeat warning: {exception.Message}");
+            Console.WriteLine($"{(showResult ? "Notify" : "Heartbeat")} warning: {exception.Message}");
         }
         finally { NotifyLock.Release(); }
     }
