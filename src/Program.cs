@@ -486,6 +486,7 @@ static class Program
         if (_trayIcon is null) return;
         string state = _state switch { 1 => "Meeting - muted", 2 => "HOT MIC", _ => "Idle" };
         string mode = _automaticMode ? "Auto" : "Manual";
+        // NotifyIcon text is length-limited by Windows; the composed strings here stay short.
         _trayIcon.Text = $"BelleNix - {mode}: {state}";
         _trayIcon.Icon = _state switch
         {
@@ -497,7 +498,6 @@ static class Program
         bool linked = _relayConfig is not null;
         if (_linkComputerMenuItem is not null)
         {
-            // NotifyIcon text is length-limited by Windows; the composed strings here stay short.
             _linkComputerMenuItem.Text = linked ? $"Linked: {_relayConfig!.ComputerName}" : "Link this computer to an account";
             _linkComputerMenuItem.Enabled = !linked;
         }
