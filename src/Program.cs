@@ -700,7 +700,7 @@ static class Program
         foreach (AuthorizedDisplay display in displays) list.Items.Add(display);
         WinForms.Button revoke = new() { Text = "Revoke selected display", Dock = WinForms.DockStyle.Bottom, Height = 42, Enabled = displays.Count > 0 };
         WinForms.Button close = new() { Text = "Close", Dock = WinForms.DockStyle.Bottom, Height = 42 };
-        WinForms.Label empty = new() { Text = "No tablet displays are authorized.", Dock = WinForms.DockStyle.Top, Height = 34, TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Visible = displays.Count == 0 };
+        WinForms.Label empty = new() { Text = "No tablet displays are authorized.", Dock = WinForms.DockStyle.Top, Height = 34, TextAlign = ContentAlignment.MiddleCenter, Visible = displays.Count == 0 };
         list.SelectedIndexChanged += (_, _) => revoke.Enabled = list.SelectedItem is AuthorizedDisplay;
         close.Click += (_, _) => form.Close();
         revoke.Click += async (_, _) =>
